@@ -127,8 +127,7 @@ static int add(char **paths)
 {
     char archive[PATH_MAX] = "", target[PATH_MAX * 2];
     struct dirent **entries = NULL;
-    char **argv;
-    int i, count = 1, result = ERROR_TARGET;
+    int i, count = 1, result;
 
     if (paths[0][0] != '/' && getcwd(archive, sizeof archive - 1))
         strcat(archive, "/");
@@ -141,15 +140,14 @@ static int add(char **paths)
         if (access(target, F_OK) != 0)
             return ERROR_TARGET;
     }
-    if ((argv = calloc(count + 4, sizeof *argv))) {
-        argv[0] = "jlha";
-        argv[1] = "a";
-        argv[2] = archive;
-        for (i = 0; i < count; i++)
-            argv[3 + i] = entries ? entries[i]->d_name : paths[2];
-        result = run(argv, paths[1]);
-        free(argv);
-    }
+    char *argv[count + 4];
+    argv[0] = "jlha";
+    argv[1] = "a";
+    argv[2] = archive;
+    for (i = 0; i < count; i++)
+        argv[3 + i] = entries ? entries[i]->d_name : paths[2];
+    argv[3 + count] = NULL;
+    result = run(argv, paths[1]);
     for (i = 0; entries && i < count; i++)
         free(entries[i]);
     free(entries);
